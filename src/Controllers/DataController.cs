@@ -17,9 +17,7 @@ using Microsoft.Azure.Management.ResourceManager.Fluent.Core;
 using Microsoft.Azure.Management.Compute.Fluent;
 using static WVDStarter.Models.AzureAdConnect;
 using System.Security.Claims;
-using WVDStarter.Filters;
 using System.Security.Policy;
-using static WVDStarter.Controllers.SettingsController;
 
 namespace WVDStarter.Controllers
 {

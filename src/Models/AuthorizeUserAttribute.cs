@@ -60,7 +60,7 @@ namespace WVDStarter.Models
         /// Unauthenticated users get the standard 401 challenge; signed-in users without a group go
         /// to the access-denied page.
         /// </summary>
-        protected override void HandleUnauthorizedRequest(AuthorizationContext filterContext)
+        protected override void HandleUnauthorizedRequest(System.Web.Mvc.AuthorizationContext filterContext)
         {
             if (!filterContext.HttpContext.User.Identity.IsAuthenticated)
             {

@@ -298,6 +298,33 @@ namespace WVDStarter.Models
         }
 
         /// <summary>
+        /// Cache first unless ignoreCache; on a miss it reads the user from the directory and
+        /// caches the result.
+        /// </summary>
+        public static AadUser GetAadUserObject(Guid targetGuid, bool ignoreCache)
+        {
+            AadUser aadUser = ignoreCache ? null : new AadUser().GetFromCache(targetGuid);
+
+            if (aadUser == null)
+            {
+                IUser iUser = GetUserObject(targetGuid);
+
+                if (iUser == null) return null; // can not read one from cache or Aad
+
+                aadUser = new AadUser();
+                aadUser.Id = targetGuid;
+                aadUser.Upn = GetRealUpnFromUpnString(iUser.UserPrincipalName);
+                aadUser.Email = GetMailFromiUserObject(iUser);
+                aadUser.DisplayName = iUser.DisplayName;
+                aadUser.GivenName = iUser.GivenName;
+                aadUser.SurName = iUser.Surname;
+
+                aadUser.SetToCache();
+            }
+            return aadUser;
+        }
+
+        /// <summary>
         /// Picks a contact address: Mail, then the first OtherMails entry, then UserPrincipalName;
         /// null when iUser is null.
         /// </summary>

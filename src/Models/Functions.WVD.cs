@@ -11,11 +11,7 @@ namespace WVDStarter.Models
 {
     public partial class WVD
     {
-        private static AuthObj _wvdToken;
-        private const string RessourceMgmtUri = "https://management.azure.com";
-        private static Exception _lastException;
-
-        private static bool ExecHttpDelete(string uri, object obj, bool logError = true)
+        private static bool ExecHttpDelete(string uri, object obj = null, bool logError = true)
         {
             return ExecHttpSend(uri, obj, "DELETE", logError).Item1;
         }

@@ -20,18 +20,6 @@ namespace WVDStarter.Models
 {
     public partial class WVD
     {
-        /// <summary>
-        /// Page size sent on most Rds list requests; lists are read as a single page of up to this
-        /// many entries.
-        /// </summary>
-        public const int RdsApiPageSize = 1000;
-
-        /// <summary>
-        /// Shared by all callers of the static Rds methods; it is replaced as a whole when
-        /// refreshed.
-        /// </summary>
-        private static AuthObj _wvdToken;
-
         //---------------------------------------------------------------------------------------------
         // Authentication Management
         public static bool CheckAuthentication()

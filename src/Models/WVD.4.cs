@@ -25,14 +25,6 @@ namespace WVDStarter.Models
     /// </summary>
     public partial class WVD
     {
-        private static AuthObj _wvdToken;
-
-        /// <summary>
-        /// This is the page size the management API uses. A page holding exactly this many items
-        /// means more may follow.
-        /// </summary>
-        public const int RdsApiPageSize = 1000;
-
         /// <summary>
         /// All cache getters return clones, so changes made by callers never reach the shared
         /// RdsTenants cache. An input that is not a GUID gives null.

@@ -14,10 +14,6 @@ namespace WVDStarter.Models
 {
     public partial class WVD
     {
-        private const string RessourceMgmtUri = "https://management.azure.com";
-
-        private static Exception _lastException;
-
 
 
         #region Rest-API related methodes

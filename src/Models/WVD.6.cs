@@ -23,7 +23,6 @@ namespace WVDStarter.Models
     public partial class WVD
     {
         private static string DeploymentUrl = "https://rdbroker.wvd.microsoft.com";
-        private static Exception _lastException;
         public static string TenantId = ConfigurationManager.AppSettings["ida:TenantId"];
         public static string AppId = ConfigurationManager.AppSettings["ida:ClientId"];
         public static string AppSecret = ConfigurationManager.AppSettings["ida:ClientSecret"];
