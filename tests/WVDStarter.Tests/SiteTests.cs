@@ -20,6 +20,9 @@ namespace WVDStarter.Tests
             var home = site.Get("/");
             Assert.Equal(HttpStatusCode.OK, home.StatusCode);
             Assert.Contains("alice@contoso.example", Site.Text(home));
+            var signInAgain = site.Get("/Account/SignIn");
+            Assert.Equal(HttpStatusCode.OK, signInAgain.StatusCode);
+            Assert.Equal("", Site.Text(signInAgain));
 
             var signOut = site.Get("/Account/SignOut");
             Assert.StartsWith("https://login.microsoftonline.com/11111111-1111-1111-1111-111111111111/oauth2/logout", signOut.Headers.Location.ToString());
