@@ -15,6 +15,11 @@ namespace WVDStarter
         /// </summary>
         private readonly string _path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "WVDStarter.log");
 
+        public LogWriter()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+        }
+
         public void Info(string message) => Write("INFO", message);
 
         public void Warning(string message) => Write("WARNING", message);
@@ -29,7 +34,6 @@ namespace WVDStarter
             {
                 lock (FileLock)
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(_path));
                     File.AppendAllText(_path, line + Environment.NewLine);
                 }
             }
