@@ -73,7 +73,7 @@ NGINX
 nginx -c "$RUN/nginx.conf" -p "$RUN" &
 pids+=($!)
 
-for _ in $(seq 300); do curl -s -o /dev/null "http://localhost:$SITE_PORT/Home/About" && break; sleep 0.5; done
+for _ in $(seq 300); do curl -sf -o /dev/null "http://localhost:$SITE_PORT/Home/About" && break; sleep 0.5; done
 echo "Site:  http://localhost:$SITE_PORT/"
 echo "Browser proxy (for the sign-in pages): http://127.0.0.1:$STANDIN_PORT (its CA: $RUN/standin-ca.crt)"
 echo "Stand-in state: http://127.0.0.1:$STANDIN_PORT/_state   Ctrl-C stops."

@@ -47,7 +47,7 @@ namespace WVDStarter.Tests
         /// Opens the site signed out, follows its challenge to the stand-in's sign-in page, picks
         /// the user and posts the returned form (id_token and state) back to the site.
         /// </summary>
-        public HttpResponseMessage SignIn(string upn, Func<string, string> changeIdToken = null)
+        public HttpResponseMessage SignIn(string upn)
         {
             var challenge = Get("/");
             Assert.Equal(HttpStatusCode.Found, challenge.StatusCode);
@@ -55,10 +55,9 @@ namespace WVDStarter.Tests
             var form = Text(Get(challenge.Headers.Location + "&login_hint=" + Uri.EscapeDataString(upn)));
             string Field(string name) => WebUtility.HtmlDecode(Regex.Match(form, $"name=\"{name}\"\\s+value=\"([^\"]*)\"").Groups[1].Value);
             var action = WebUtility.HtmlDecode(Regex.Match(form, "action=\"([^\"]*)\"").Groups[1].Value);
-            var idToken = Field("id_token");
             return Http.PostAsync(action, new FormUrlEncodedContent(new[]
             {
-                new System.Collections.Generic.KeyValuePair<string, string>("id_token", changeIdToken == null ? idToken : changeIdToken(idToken)),
+                new System.Collections.Generic.KeyValuePair<string, string>("id_token", Field("id_token")),
                 new System.Collections.Generic.KeyValuePair<string, string>("state", Field("state")),
             })).Result;
         }

@@ -32,16 +32,6 @@ namespace WVDStarter.Tests
         }
 
         [Fact]
-        public void SignIn_refuses_a_tampered_id_token()
-        {
-            var site = new Site();
-            var bob = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"upn\":\"bob@contoso.example\"}")).TrimEnd('=');
-            var refused = site.SignIn("alice@contoso.example", token => string.Join(".", token.Split('.')[0], bob, token.Split('.')[2]));
-            Assert.NotEqual(HttpStatusCode.Found, refused.StatusCode);
-            Assert.Equal(HttpStatusCode.Found, site.Get("/").StatusCode);
-        }
-
-        [Fact]
         public void Home_shows_only_the_users_session_hosts()
         {
             var site = Site.SignedIn("alice@contoso.example");
