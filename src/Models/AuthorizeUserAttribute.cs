@@ -31,14 +31,15 @@ namespace WVDStarter.Models
 
             foreach (var groupId in GroupIds.Split(','))
             {
-                string id = groupId;
+                // Spaces around an entry, as in "id1, id2", are not part of it.
+                string id = groupId.Trim();
                 // "$name" is looked up in appSettings; a missing key gives null, which
                 // IsUserInGroup treats as no match.
-                if (groupId.StartsWith("$"))
+                if (id.StartsWith("$"))
                 {
                     try
                     {
-                        id = ConfigurationManager.AppSettings[groupId.Replace("$", "")]; // Find variable in web.config and convert to id.
+                        id = ConfigurationManager.AppSettings[id.Replace("$", "")]; // Find variable in web.config and convert to id.
                     }
                     catch
                     {

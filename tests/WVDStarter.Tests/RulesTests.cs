@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Security.Claims;
+using System.Security.Principal;
 using System.Threading.Tasks;
+using System.Web;
 using System.Web.Mvc;
 using Microsoft.Azure.Management.Compute.Fluent;
 using Newtonsoft.Json;
@@ -127,6 +129,35 @@ namespace WVDStarter.Tests
             var nobody = AzureAdConnect.GetCurrentUsersObject(null);
             Assert.Equal(Guid.Empty, nobody.Id);
             Assert.Null(nobody.Upn);
+        }
+
+        private class GroupCheck : AuthorizeUserAttribute
+        {
+            public bool Authorize(HttpContextBase context) => AuthorizeCore(context);
+        }
+
+        /// <summary>A request's user and response status, without System.Web's own configuration.</summary>
+        private class Context : HttpContextBase
+        {
+            private readonly HttpResponseBase _response = new StatusOnly();
+            public override IPrincipal User { get; set; }
+            public override HttpResponseBase Response => _response;
+            private class StatusOnly : HttpResponseBase { public override int StatusCode { get; set; } }
+        }
+
+        [Fact]
+        public void AuthorizeUser_admits_members_of_any_listed_group()
+        {
+            Context Member(string group) => new Context
+            {
+                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "alice@contoso.example"), new Claim("http://schemas.microsoft.com/identity/claims/objectidentifier", "aaaaaaaa-0000-0000-0000-000000000001"), new Claim("groups", group) }, "Cookies")),
+            };
+            var check = new GroupCheck { GroupIds = "66666666-0000-0000-0000-000000000002, $group:Users" };
+            Assert.True(check.Authorize(Member("66666666-0000-0000-0000-000000000001")));
+
+            var other = Member("66666666-0000-0000-0000-000000000003");
+            Assert.False(check.Authorize(other));
+            Assert.Equal(403, other.Response.StatusCode);
         }
 
         [Fact]
