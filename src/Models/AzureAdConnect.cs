@@ -21,8 +21,8 @@ namespace WVDStarter.Models
 
     /// <summary>
     /// Static facade over the directory Graph API with process-wide user and group caches; every
-    /// static field is shared by all requests, and the lists are plain List&lt;T&gt; with no
-    /// locking.
+    /// static field is shared by all requests, and the cache lists are locked while read or
+    /// written.
     /// </summary>
     public class AzureAdConnect
     {
@@ -90,7 +90,8 @@ namespace WVDStarter.Models
         public static string DeleteGroupCacheEntries()
         {
             string log = "";
-            _localCacheAadGroups.Clear();
+            lock (_localCacheAadGroups)
+                _localCacheAadGroups.Clear();
             return log;
         }
 
@@ -225,11 +226,14 @@ namespace WVDStarter.Models
             /// </summary>
             public AadUser GetFromCache(Guid id)
             {
-                int index = _localCacheAadUsers.FindIndex(l => l.Id == id);
-                if (index < 0 || _localCacheAadUsers[index].LastWriteUtc.AddHours(CacheSettingsInvalidAfterHours) < DateTime.UtcNow)
-                    return null;
+                lock (_localCacheAadUsers)
+                {
+                    int index = _localCacheAadUsers.FindIndex(l => l.Id == id);
+                    if (index < 0 || _localCacheAadUsers[index].LastWriteUtc.AddHours(CacheSettingsInvalidAfterHours) < DateTime.UtcNow)
+                        return null;
 
-                return _localCacheAadUsers[index];
+                    return _localCacheAadUsers[index];
+                }
             }
 
             /// <summary>
@@ -239,11 +243,14 @@ namespace WVDStarter.Models
             {
                 aadUser.LastWriteUtc = DateTime.UtcNow;
 
-                int index = _localCacheAadUsers.FindIndex(l => l.Id == aadUser.Id);
-                if (index < 0)
-                    _localCacheAadUsers.Add(aadUser);
-                else
-                    _localCacheAadUsers[index] = aadUser;
+                lock (_localCacheAadUsers)
+                {
+                    int index = _localCacheAadUsers.FindIndex(l => l.Id == aadUser.Id);
+                    if (index < 0)
+                        _localCacheAadUsers.Add(aadUser);
+                    else
+                        _localCacheAadUsers[index] = aadUser;
+                }
             }
 
             public void SetToCache()
@@ -349,8 +356,10 @@ namespace WVDStarter.Models
             if (ret.Contains("#EXT#"))
             {
                 ret = ret.Split('#')[0];
-                // replace split chars with real @  
-                ret = ret.Replace('_', '@');
+                // the last '_' stands for the real @; the local part may hold '_' of its own
+                int at = ret.LastIndexOf('_');
+                if (at >= 0)
+                    ret = ret.Substring(0, at) + "@" + ret.Substring(at + 1);
             }
 
             // Get real Upn for outlook.com,hotmail.com,live.com user
@@ -448,22 +457,28 @@ namespace WVDStarter.Models
 
             public AadGroup GetFromCache(Guid id)
             {
-                int index = _localCacheAadGroups.FindIndex(l => l.Id == id);
-                if (index < 0 || _localCacheAadGroups[index].LastWriteUtc.AddHours(CacheSettingsInvalidAfterHours) < DateTime.UtcNow)
-                    return null;
+                lock (_localCacheAadGroups)
+                {
+                    int index = _localCacheAadGroups.FindIndex(l => l.Id == id);
+                    if (index < 0 || _localCacheAadGroups[index].LastWriteUtc.AddHours(CacheSettingsInvalidAfterHours) < DateTime.UtcNow)
+                        return null;
 
-                return _localCacheAadGroups[index];
+                    return _localCacheAadGroups[index];
+                }
             }
 
             public void SetToCache(AadGroup aadGroup)
             {
                 aadGroup.LastWriteUtc = DateTime.UtcNow;
 
-                int index = _localCacheAadGroups.FindIndex(l => l.Id == aadGroup.Id);
-                if (index < 0)
-                    _localCacheAadGroups.Add(aadGroup);
-                else
-                    _localCacheAadGroups[index] = aadGroup;
+                lock (_localCacheAadGroups)
+                {
+                    int index = _localCacheAadGroups.FindIndex(l => l.Id == aadGroup.Id);
+                    if (index < 0)
+                        _localCacheAadGroups.Add(aadGroup);
+                    else
+                        _localCacheAadGroups[index] = aadGroup;
+                }
             }
 
             public void SetToCache()
@@ -512,7 +527,11 @@ namespace WVDStarter.Models
                 aadGroup.Id = targetGuid;
                 aadGroup.GivenName = iGroup.DisplayName;
 
-                foreach (var aadUser in GetGroupMembers(targetGuid))
+                // A failed member read is not cached as the group's membership.
+                var groupMembers = GetGroupMembers(targetGuid);
+                if (groupMembers == null) return null;
+
+                foreach (var aadUser in groupMembers)
                 {
                     aadGroup.AadUsers.Add(aadUser.Id);
                 }
@@ -546,7 +565,7 @@ namespace WVDStarter.Models
         /// Returns a list of enabled users, which are direct members of the specified group
         /// </summary>
         /// <param name="groupId">Object id of the group</param>
-        /// <returns>List of users</returns>
+        /// <returns>List of users, or null when reading the members fails</returns>
         static List<AadUser> GetGroupMembers(Guid groupId)
         {
             // Makes one extra GetUserObject call per member to read AccountEnabled; members that
@@ -599,7 +618,7 @@ namespace WVDStarter.Models
                 } while (groupMembers.MorePagesAvailable);
 
             }
-            catch { }
+            catch { return null; } // a partial list would pass for the whole membership
 
             return retAadGroupMember;
         }
