@@ -175,9 +175,9 @@ namespace WVDStarter.Controllers
                 return new HttpStatusCodeResult(HttpStatusCode.MethodNotAllowed, msg);
             }
 
-            // Any target containing "deallocat" means Deallocated. Everything else, including
-            // "restart", counts as Running.
-            var state = id2.Contains("deallocat") ? PowerState.Deallocated : PowerState.Running;
+            // Any target containing "deallocat", in any case, means Deallocated. Everything else,
+            // including "restart", counts as Running.
+            var state = id2.IndexOf("deallocat", StringComparison.CurrentCultureIgnoreCase) >= 0 ? PowerState.Deallocated : PowerState.Running;
 
             sh.LastPowerState = "applying...";
 
