@@ -244,7 +244,7 @@ namespace WVDStarter.Models
                                     {
                                         AssignedUserWithAdditionalUsers += ";" + vm.Tags["WVD.User"];
                                         CustomDirectConnect = true;
-                                        CustomConnection = vm.GetPrimaryNetworkInterface()?.PrimaryPrivateIP;
+                                        CustomConnection = vm.GetPrimaryNetworkInterface()?.PrimaryPrivateIP ?? "";
                                         Log.Info("Adding additional user " + AssignedUserWithAdditionalUsers + " to session host " + v2Host.Name);
                                     }
                                     wvdSessionHosts_parsed.Add(new SessionHost()
@@ -351,11 +351,12 @@ namespace WVDStarter.Models
                             string AssignedUser = azVm.Tags["RDS.User"];
                             string CustomConnection = "";
                             // A public address is used only when the RDS.PublicIp tag is exactly
-                            // "1". Otherwise the primary private IP is used.
+                            // "1". Otherwise the primary private IP is used. A VM without that
+                            // address keeps an empty connection.
                             if (azVm.Tags.ContainsKey("RDS.PublicIp") && azVm.Tags["RDS.PublicIp"] == "1")
-                                CustomConnection = azVm.GetPrimaryPublicIPAddress()?.IPAddress;
+                                CustomConnection = azVm.GetPrimaryPublicIPAddress()?.IPAddress ?? "";
                             else
-                                CustomConnection = azVm.GetPrimaryNetworkInterface()?.PrimaryPrivateIP;
+                                CustomConnection = azVm.GetPrimaryNetworkInterface()?.PrimaryPrivateIP ?? "";
                             rdsSessionHosts.Add(new SessionHost()
                             {
                                 AllowNewSession = true,

@@ -50,6 +50,8 @@ namespace WVDStarter.Tests
                 WVD.WvdStarter.SessionHosts.Clear();
                 var names = (await Reload(mode.Key)).Select(n => n.SessionHostName).ToList();
                 Assert.Equal(mode.Value, new[] { v1, v2, rds }.Where(names.Contains));
+                // Tagged for a public IP it does not have: listed with an empty connection.
+                Assert.Equal(mode.Value.Contains(rds), names.Contains("vm-rds-alice-02"));
                 // Pooled host pools are left out in every mode.
                 Assert.DoesNotContain(names, n => n.StartsWith("vm-pool-01") || n.StartsWith("vm-v1-pool-01"));
             }
