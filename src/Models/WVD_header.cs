@@ -239,7 +239,6 @@ namespace WVDStarter.Models
                 public string ShortName { get => ((Name ?? "").Split('/')?.Length > 1) ? Name.Split('/')[1] : "unknown"; }
 
                 [JsonProperty("properties")]
-                [JsonIgnore]
                 public AppProperties Properties { get; set; }
 
                 public class AppProperties

@@ -183,7 +183,7 @@ namespace WVDStarter.Tests
         }
 
         [Fact]
-        public void Md5Hash_and_epoch_seconds_keep_their_formats()
+        public void Md5Hash_epoch_seconds_and_app_json_keep_their_formats()
         {
             Assert.Equal("90015098-3CD2-4FB0-D696-3F7D28E17F72", WVD.GetMd5Hash("ABC"));
             Assert.Equal(Guid.Parse("90015098-3CD2-4FB0-D696-3F7D28E17F72"), WVD.GetMd5HashAsGuid("abc"));
@@ -191,6 +191,8 @@ namespace WVDStarter.Tests
             var token = JsonConvert.DeserializeObject<WVD.AuthObj>("{\"expires_on\":\"1600000000\",\"not_before\":1599996400}");
             Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40, DateTimeKind.Utc), token.expires_on);
             Assert.Contains("\"expires_on\":1600000000", JsonConvert.SerializeObject(token));
+
+            Assert.Equal("word", JsonConvert.DeserializeObject<WVD.V2.App>("{\"properties\":{\"appAlias\":\"word\"}}").Properties.AppAlias);
         }
     }
 }
