@@ -530,9 +530,7 @@ namespace WVDStarter.Models
             var hostpools = new List<V2.HostPool>();
 
             var resource = GetListFromRest<RestAzureResource>(new HttpRequestMessage(HttpMethod.Get, $"https://management.azure.com/subscriptions/{subscription}/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/hostpools'&api-version=2019-10-01"), log);
-            // Unlike the workspace lookup, this is not guarded with OrEmptyIfNull, so a null list
-            // result throws here.
-            foreach (var item in resource)
+            foreach (var item in OrEmptyIfNull(resource))
             {
                 var hostpool = WorkRestResourceFromRest<V2.HostPool>(new HttpRequestMessage(HttpMethod.Get, RessourceMgmtUri + item.id + $"?api-version=2024-04-03"), null, log);
                 if (log)
@@ -548,7 +546,7 @@ namespace WVDStarter.Models
             var hostpools = new List<V2.HostPool>();
 
             var resource = await GetListFromRestAsync<RestAzureResource>(new HttpRequestMessage(HttpMethod.Get, $"https://management.azure.com/subscriptions/{subscription}/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/hostpools'&api-version=2019-10-01"), log);
-            foreach (var item in resource)
+            foreach (var item in OrEmptyIfNull(resource))
             {
                 var hostpool = await WorkRestResourceFromRestAsync<V2.HostPool>(new HttpRequestMessage(HttpMethod.Get, RessourceMgmtUri + item.id + $"?api-version=2024-04-03"), null, log);
                 if (log)

@@ -26,9 +26,7 @@ namespace WVDStarter.Models
             // again below at the newer api-version to get full properties.
             var list = GetListFromRest<RestAzureResource>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, $"https://management.azure.com/subscriptions/{subscription}/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/applicationgroups'&api-version=2019-10-01"), log);
 
-            // If the list call failed, list is null and the foreach throws; this method has no
-            // catch of its own.
-            foreach (var restAzureResource in list)
+            foreach (var restAzureResource in OrEmptyIfNull(list))
             {
                 // On failure this gives an empty V2.AppGroup rather than null, so it is still
                 // added to the result with empty fields.
@@ -45,9 +43,7 @@ namespace WVDStarter.Models
 
         {
             var appGroups = new List<V2.AppGroup>();
-            // A null list from a failed read makes the foreach throw, which faults the returned
-            // task.
-            foreach (var restAzureResource in await GetListFromRestAsync<RestAzureResource>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, $"https://management.azure.com/subscriptions/{subscription}/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/applicationgroups'&api-version=2019-10-01"), log))
+            foreach (var restAzureResource in OrEmptyIfNull(await GetListFromRestAsync<RestAzureResource>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, $"https://management.azure.com/subscriptions/{subscription}/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/applicationgroups'&api-version=2019-10-01"), log)))
             {
                 var restObj = await WorkRestResourceFromRestAsync<V2.AppGroup>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + restAzureResource.id + "?api-version=2024-04-03"),null, log);
                 if (log)

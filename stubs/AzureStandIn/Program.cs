@@ -80,7 +80,7 @@ static class Program
                 Resp resp;
                 try
                 {
-                    lock (State.Sync) resp = Dispatch(r);
+                    lock (State.Sync) resp = State.TakeFault(r) ?? Dispatch(r);
                 }
                 catch (Exception e)
                 {
@@ -151,6 +151,11 @@ static class Program
         {
             State.Load();
             return Resp.Json(State.Snapshot());
+        }
+        if (p == "/_state/fail" && r.Method == "POST")
+        {
+            State.Faults.Add(r.BodyText);
+            return Resp.Json(new System.Text.Json.Nodes.JsonArray(State.Faults.Select(f => (System.Text.Json.Nodes.JsonNode)f).ToArray()));
         }
         return Resp.NotFound();
     }

@@ -106,6 +106,9 @@ static class State
     public static readonly Dictionary<string, IssuedToken> Tokens = new();
     public static List<JsonObject> Received = new(), Partners = new();
     public static Dictionary<string, JsonObject> Operations = new();
+    /// <summary>Added by POST /_state/fail: the next request whose host, path and query contain one
+    /// is answered 500 once, as a transient error of the service.</summary>
+    public static List<string> Faults = new();
 
     static readonly JsonSerializerOptions ReadOpts = new()
     {
@@ -142,7 +145,16 @@ static class State
                 hp.SessionHosts.Add(new SessionHost { Name = $"{hp.Generate.Prefix}{i:D4}.{hp.Generate.Domain}" });
         D = d;
         LoadedUtc = DateTime.UtcNow;
-        Received = new(); Partners = new(); Operations = new();
+        Received = new(); Partners = new(); Operations = new(); Faults = new();
+    }
+
+    public static Resp TakeFault(Req r)
+    {
+        var target = Uri.UnescapeDataString(r.Host + r.Path + "?" + r.Query);
+        var fault = r.Host == "self" ? null : Faults.FirstOrDefault(f => target.Contains(f, StringComparison.OrdinalIgnoreCase));
+        if (fault == null) return null;
+        Faults.Remove(fault);
+        return Resp.ArmError(500, "InternalServerError", "A transient error (POST /_state/fail).");
     }
 
     static ResourceGroup Rg(Data d, string sub, string rg) =>

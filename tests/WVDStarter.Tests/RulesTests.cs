@@ -58,6 +58,17 @@ namespace WVDStarter.Tests
         }
 
         [Fact]
+        public async Task RefreshData_goes_on_after_a_failed_host_pool_listing()
+        {
+            Site.ResetState();
+            WVD.WvdStarter.SessionHosts.Clear();
+            Site.Fail("resourceType eq 'Microsoft.DesktopVirtualization/hostpools'");
+            var names = (await Reload()).Select(n => n.SessionHostName).ToList();
+            Assert.Contains("vm-v1-alice.contoso.example", names);
+            Assert.Contains("vm-rds-alice", names);
+        }
+
+        [Fact]
         public async Task RefreshData_keeps_a_newer_last_session_and_distrusts_deallocated_with_sessions()
         {
             Site.ResetState();

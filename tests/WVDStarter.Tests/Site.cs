@@ -66,6 +66,9 @@ namespace WVDStarter.Tests
 
         public static void ResetState() => new WebClient { Proxy = null }.UploadString(StandIn + "/_state/reset", "");
 
+        /// <summary>The stand-in answers the next request that contains the text with a 500, once.</summary>
+        public static void Fail(string request) => new WebClient { Proxy = null }.UploadString(StandIn + "/_state/fail", request);
+
         public static string PowerState(string resourceGroup, string vmName) =>
             (string)State()["vms"].First(n => (string)n["name"] == vmName && (string)n["resourceGroup"] == resourceGroup)["powerState"];
 
