@@ -69,7 +69,7 @@ namespace WVDStarter.Controllers
             // 403.
             if ((ConfigurationManager.AppSettings["config:Debug"] ?? "") == "1")
             {
-                return Content(JsonConvert.SerializeObject(WVD.WvdStarter.SessionHosts, Newtonsoft.Json.Formatting.Indented), "application/json");
+                return Content(JsonConvert.SerializeObject(WVD.WvdStarter.SessionHosts.ToArray(), Newtonsoft.Json.Formatting.Indented), "application/json");
             }
             else
             {
@@ -153,7 +153,7 @@ namespace WVDStarter.Controllers
             }
 
             //Check if have rights
-            var sh = WVD.WvdStarter.SessionHosts.FirstOrDefault(n => n.SessionHostName.ToLower() == id.ToLower() || n.SessionHostName.ToLower().StartsWith($"{id.ToLower()}."));
+            var sh = WVD.WvdStarter.SessionHosts.ToArray().FirstOrDefault(n => n.SessionHostName.ToLower() == id.ToLower() || n.SessionHostName.ToLower().StartsWith($"{id.ToLower()}."));
             if (sh == null)
             {
                 msg = $"The session host could not be found in the list of session hosts. VMs in list: {WVD.AzRes.Vms.Count}";

@@ -23,6 +23,9 @@ namespace WVDStarter.Models
         public static async Task RefreshData(string upn = null, bool checkShutdown = false)
         {
             Log.Info(Tools.GetCurrentMethod("RefreshData") + " - RefreshData starts       " + upn);
+            // True while this call holds _refreshLock, so the catch below releases only a lock it
+            // took.
+            bool reloading = false;
             try
             {
 
@@ -37,8 +40,11 @@ namespace WVDStarter.Models
 
                 // && binds tighter than ||, so checkShutdown forces a reload even when the cache
                 // is fresh or another refresh is running. Otherwise a reload happens only when the
-                // cache age is over _cacheSecondsWvdSchema and no refresh is in progress.
-                if (WvdStarter.LastUpdateUtc.AddSeconds(_cacheSecondsWvdSchema) < DateTime.UtcNow && !_isInRefreshMode || checkShutdown)
+                // cache age is over _cacheSecondsWvdSchema and no refresh is in progress. A reload
+                // holds _refreshLock, so two never change the list at once: a forced reload waits
+                // up to _secondsRefreshLock for a running one, a plain one does not wait.
+                if ((WvdStarter.LastUpdateUtc.AddSeconds(_cacheSecondsWvdSchema) < DateTime.UtcNow && !_isInRefreshMode || checkShutdown)
+                    && (reloading = await _refreshLock.WaitAsync(checkShutdown ? _secondsRefreshLock * 1000 : 0)))
                 {
                     //Update wvd stuff
                     WvdStarter.LastUpdateUtc = DateTime.UtcNow;
@@ -422,6 +428,8 @@ namespace WVDStarter.Models
                     // reload finished.
                     WvdStarter.LastUpdateUtc = DateTime.UtcNow;
                     _isInRefreshMode = false;
+                    reloading = false;
+                    _refreshLock.Release();
                     if (_debugMode)
                     {
                         Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Checking for orphan session hosts");
@@ -452,6 +460,8 @@ namespace WVDStarter.Models
                 // pass below still runs on whatever the list holds.
                 WvdStarter.LastUpdateUtc = DateTime.MinValue; // Set LastUpdateUtc properties to min value to force a reload next time
                 _isInRefreshMode = false;
+                if (reloading)
+                    _refreshLock.Release();
             }
             try
             {

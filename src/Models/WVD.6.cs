@@ -62,6 +62,10 @@ namespace WVDStarter.Models
         /// </summary>
         public static bool _debugMode = (ConfigurationManager.AppSettings["config:Debug"] ?? "") == "1";
         private static bool _isInRefreshMode = false;
+        /// <summary>
+        /// Held by the reload in RefreshData, so only one reload changes WvdStarter.SessionHosts.
+        /// </summary>
+        private static readonly System.Threading.SemaphoreSlim _refreshLock = new System.Threading.SemaphoreSlim(1, 1);
         
         private static AccessToken _accessTokenV2= new AccessToken();
         private static AccessToken _accessTokenGraph = new AccessToken();
@@ -75,7 +79,8 @@ namespace WVDStarter.Models
             public List<SessionHost> SessionHostsByUser(string upn)
             {
                 var list = new List<SessionHost>();
-                foreach (var sessionHost in SessionHosts)
+                // A copy, as a reload may change the list while it is read.
+                foreach (var sessionHost in SessionHosts.ToArray())
                 {
                     var us = (sessionHost.AssignedUser ?? "").ToLower().Split(';');
                     if (us.Contains(upn.ToLower()))
