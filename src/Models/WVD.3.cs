@@ -459,15 +459,16 @@ namespace WVDStarter.Models
                     // Test if the token can still get used to do an auto deployment. If not, we need to create a new one
                     var registrationInfo = JsonConvert.DeserializeObject<RegistrationInfo>(returnedJson);
                     
-                    // Check if less than the minimum retention is left
-                    if (registrationInfo.ExpirationTime.AddDays(-retentionInDaysMinimum).AddMinutes(5) < DateTime.UtcNow)
+                    // Check if less than the minimum retention is left; a forced call does not
+                    // force again, as its delete may have been refused
+                    if (registrationInfo.ExpirationTime.AddDays(-retentionInDaysMinimum).AddMinutes(5) < DateTime.UtcNow && !forceRefresh)
                     {
                         // Force a refresh here
                         Log.Info($"{Tools.GetCurrentMethod("GetRdsSessionHostRegistration")} - The current registration token will expire in less then {retentionInDaysMinimum} day. If you have existing Scale Sets in this host pool you may have to refresh the WVD token on the Scale Set (right-click). Resolving a new token...");
                         // Recursing with forceRefresh set deletes the current registration first,
                         // so the export in the nested call comes back empty and a new token with
-                        // the full retention is created; the nested call cannot recurse again
-                        // unless the fresh token is itself inside the minimum window.
+                        // the full retention is created; the nested call does not recurse again,
+                        // so a failed delete returns the old token.
                         return GetRdsSessionHostRegistration(hostPool, retentionInDays, retentionInDaysMinimum, true);
                     }
                 }
