@@ -540,13 +540,13 @@ namespace WVDStarter.Models
                 client.Headers.Add("Authorization", "Bearer " + _wvdToken?.access_token);
 
                 var retryCount = 0;
+                var uriOrg = uri;
                 while (retryCount < 3)
                 {
                     try
                     {
                         var apiResultCount = RdsApiPageSize;
                         var lastEntry = "";
-                        var uriOrg = uri;
                         // Pages are fetched until one holds fewer than RdsApiPageSize items. With
                         // 2,300 items that is pages of 1000, 1000 and 300. With exactly 2,000
                         // items a third, empty request ends the loop.
@@ -595,8 +595,8 @@ namespace WVDStarter.Models
                         }
 
                         // Setting the counter to 3 ends the retry loop after a successful run. A
-                        // failure on any page restarts paging from the current uri, and items
-                        // already added to returnObj are kept, so retried pages can appear twice.
+                        // failure on any page resumes paging from the current uri, the page that
+                        // failed, and items already added to returnObj are kept.
                         retryCount = 3;
                     }
                     catch (Exception e)
