@@ -217,8 +217,8 @@ namespace WVDStarter.Models
             // The error log is off here; a failure or an empty success reply gives an object with
             // a null Id, and the desktop is then read back from its app group.
             var returnObject = WorkRestResourceFromRest<V2.Desktop>(new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("PATCH"), RessourceMgmtUri + desktop.Id + "?api-version=2024-04-03"), desktop, false);
-            // If returnObject is null because the reply body was empty, this line throws.
-            if (returnObject.Id == null)
+            // A null returnObject, from an empty reply body, is read back the same way.
+            if (returnObject?.Id == null)
             {
                 // The app group path is rebuilt from the parts of the desktop id, so the id must
                 // hold the subscription, group and app group at their usual places.
