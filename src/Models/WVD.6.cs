@@ -605,7 +605,7 @@ namespace WVDStarter.Models
             public void ReadFromRegistry()
             {
                 var regPath = $"{WVD.RegKeyPath}\\Rollout\\Default";
-                var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(regPath) ?? Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regPath);
+                using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(regPath) ?? Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regPath);
                 try
                 {
                     // The cast throws if the stored value is not a string. The catch then logs a
@@ -625,7 +625,7 @@ namespace WVDStarter.Models
                 // read back.
                 var regPath = $"{WVD.RegKeyPath}\\Rollout\\Default";
                 // Opened writable; without the true flag, SetValue would throw on an existing key.
-                var key =
+                using var key =
                     Microsoft.Win32.Registry.CurrentUser.OpenSubKey(regPath, true) ??
                     Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regPath);
                 try
