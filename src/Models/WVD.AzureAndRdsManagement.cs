@@ -47,7 +47,7 @@ namespace WVDStarter.Models
                     // deserializes to.
                     _wvdToken = JsonConvert.DeserializeObject<AuthObj>(returnedJson);
 
-                    Log.Info($"{Tools.GetCurrentMethod("CheckAuthentication")} - Refreshing authentication token. Now valid to {_wvdToken.expires_on}");
+                    Log.Info($"{Tools.GetCurrentMethod()} - Refreshing authentication token. Now valid to {_wvdToken.expires_on}");
                 }
                 catch (Exception e)
                 {
@@ -131,12 +131,12 @@ namespace WVDStarter.Models
                 // replaced with an empty list.
                 if (!subscriptions.Any())
                 {
-                    Log.Warning(Tools.GetCurrentMethod("GetAzureResources") + $" - No subscription found");
+                    Log.Warning(Tools.GetCurrentMethod() + $" - No subscription found");
                 }
 
                 foreach (var subscription in subscriptions)
                 {
-                    Log.Info(Tools.GetCurrentMethod("GetAzureResources") + $" - Reading subscription {subscription.DisplayName} ({subscription.SubscriptionId})");
+                    Log.Info(Tools.GetCurrentMethod() + $" - Reading subscription {subscription.DisplayName} ({subscription.SubscriptionId})");
                     // A new client is built per subscription because the VM list is scoped to the
                     // subscription the client was authenticated with.
                     azure = GetAzureAuthentication(subscription.SubscriptionId);
@@ -144,13 +144,13 @@ namespace WVDStarter.Models
                     // Getting the virtual machines
                     var vms = await azure.VirtualMachines.ListAsync();
 
-                    Log.Info($"{Tools.GetCurrentMethod("GetAzureResources")} - Got a total count of VMs: {vms.Count()}");
+                    Log.Info($"{Tools.GetCurrentMethod()} - Got a total count of VMs: {vms.Count()}");
 
                     if (_debugMode)
                     {
                         foreach (var vm in vms)
                         {
-                            Log.Info(Tools.GetCurrentMethod("GetAzureResources") + " - RG: " + vm.ResourceGroupName + ", VM: " + vm.Name + ", ComputerName: " + vm.ComputerName + ", Id: " + vm.VMId);
+                            Log.Info(Tools.GetCurrentMethod() + " - RG: " + vm.ResourceGroupName + ", VM: " + vm.Name + ", ComputerName: " + vm.ComputerName + ", Id: " + vm.VMId);
                         }
                     }
 
@@ -162,7 +162,7 @@ namespace WVDStarter.Models
             }
             catch (Exception e)
             {
-                Log.Error(Tools.GetCurrentMethod("GetAzureResources") + " - While getting resource from Azure: " + e.Message + "\n" + e.StackTrace);
+                Log.Error(Tools.GetCurrentMethod() + " - While getting resource from Azure: " + e.Message + "\n" + e.StackTrace);
                 // Any failure, including a null client from GetAzureAuthentication, is logged and
                 // reported as false rather than thrown.
                 return false;
@@ -205,7 +205,7 @@ namespace WVDStarter.Models
                         SetAzurePartnerAdminLink(AzResAlternativeTenantId, AzResAlternativeAppId, AzResAlternativeAppSecret, "<partner-id>");
                         _onceOnRuntimeLastAadTenantList.Add(AzResAlternativeTenantId);
                     }
-                    Log.Info(Tools.GetCurrentMethod("GetAzureAuthentication") + " - Using alternative credential to access the Azure AD Resource Domain");
+                    Log.Info(Tools.GetCurrentMethod() + " - Using alternative credential to access the Azure AD Resource Domain");
                 }
 
                 // Without a subscription id the client uses the default subscription of the
@@ -226,7 +226,7 @@ namespace WVDStarter.Models
             }
             catch (Exception e)
             {
-                Log.Error(Tools.GetCurrentMethod("GetAzureAuthentication") + " - Can not connect to Azure with service principal: " + e.Message + "\n" + e.StackTrace);
+                Log.Error(Tools.GetCurrentMethod() + " - Can not connect to Azure with service principal: " + e.Message + "\n" + e.StackTrace);
                 return null;
             }
         }
@@ -248,18 +248,18 @@ namespace WVDStarter.Models
             {
                 foreach (var rdsTenant in RdsTenants)
                 {
-                    Log.Info($"{Tools.GetCurrentMethod("GetWvdResources")} - Working on rds tenant {rdsTenant.tenantName}");
+                    Log.Info($"{Tools.GetCurrentMethod()} - Working on rds tenant {rdsTenant.tenantName}");
                     var rdsHostPools = GetRdsHostPools(rdsTenant.tenantName);
                     foreach (var rdsHostPool in rdsHostPools)
                     {
-                        Log.Info($"{Tools.GetCurrentMethod("GetWvdResources")} - Working on rds hostpool {rdsHostPool.HostPoolName}");
+                        Log.Info($"{Tools.GetCurrentMethod()} - Working on rds hostpool {rdsHostPool.HostPoolName}");
                         rdsTenant.HostPools.Add(rdsHostPool);
                         // Session hosts are read before user sessions because their Sessions
                         // counts decide whether the session list is fetched at all.
                         var sessionHosts = await GetRdsSessionHostsAsync(rdsTenant.tenantName, rdsHostPool.HostPoolName);
                         foreach (var sessionHost in sessionHosts)
                         {
-                            Log.Info($"{Tools.GetCurrentMethod("GetWvdResources")} - Working on rds session host {sessionHost.SessionHostName}");
+                            Log.Info($"{Tools.GetCurrentMethod()} - Working on rds session host {sessionHost.SessionHostName}");
                             rdsHostPool.SessionHosts.Add(sessionHost);
                         }
                         // We're reading the user sessions only if the session host list is significant
@@ -269,7 +269,7 @@ namespace WVDStarter.Models
 
                             foreach (var userSession in userSessions)
                             {
-                                Log.Info($"{Tools.GetCurrentMethod("GetWvdResources")} - Working on user session {userSession.UserPrincipalName}");
+                                Log.Info($"{Tools.GetCurrentMethod()} - Working on user session {userSession.UserPrincipalName}");
                                 rdsHostPool.UserSessions.Add(userSession);
                             }
                         }
@@ -277,7 +277,7 @@ namespace WVDStarter.Models
                         var appGroups = GetRdsAppGroups(rdsTenant.tenantName, rdsHostPool.HostPoolName);
                         foreach (var appGroup in appGroups)
                         {
-                            Log.Info($"{Tools.GetCurrentMethod("GetWvdResources")} - Working on app group {appGroup.AppGroupName}");
+                            Log.Info($"{Tools.GetCurrentMethod()} - Working on app group {appGroup.AppGroupName}");
                             rdsHostPool.AppGroups.Add(appGroup);
                             
                             // A desktop app group holds one desktop; every other type is treated
@@ -285,7 +285,7 @@ namespace WVDStarter.Models
                             if (appGroup.ResourceType == AppGroupResource.Desktop)
                             {
                                 var remoteDesktop = GetRdsRemoteDesktop(rdsTenant.tenantName, rdsHostPool.HostPoolName, appGroup.AppGroupName);
-                                Log.Info($"{Tools.GetCurrentMethod("GetWvdResources")} - Found desktop {remoteDesktop.FriendlyName}");
+                                Log.Info($"{Tools.GetCurrentMethod()} - Found desktop {remoteDesktop.FriendlyName}");
                                 appGroup.RemoteDesktop = remoteDesktop;
                             }
                             else
@@ -293,7 +293,7 @@ namespace WVDStarter.Models
                                 var remoteApps = GetRdsRemoteApps(rdsTenant.tenantName, rdsHostPool.HostPoolName, appGroup.AppGroupName);
                                 foreach (var remoteApp in remoteApps)
                                 {
-                                    Log.Info($"{Tools.GetCurrentMethod("GetWvdResources")} - Found app {remoteApp.RemoteAppName}");
+                                    Log.Info($"{Tools.GetCurrentMethod()} - Found app {remoteApp.RemoteAppName}");
                                     appGroup.RemoteApps.Add(remoteApp);
                                 }
                             }
@@ -451,7 +451,7 @@ namespace WVDStarter.Models
                     }
                     else
                     {
-                        Log.Error($"{Tools.GetCurrentMethod("GetRdsSessionHostRegistration")} - A registration token with the given lifetime of {retentionInDays} could not be acquired. The rollout will not be successful.");
+                        Log.Error($"{Tools.GetCurrentMethod()} - A registration token with the given lifetime of {retentionInDays} could not be acquired. The rollout will not be successful.");
                     }
                 }
                 else
@@ -464,7 +464,7 @@ namespace WVDStarter.Models
                     if (registrationInfo.ExpirationTime.AddDays(-retentionInDaysMinimum).AddMinutes(5) < DateTime.UtcNow && !forceRefresh)
                     {
                         // Force a refresh here
-                        Log.Info($"{Tools.GetCurrentMethod("GetRdsSessionHostRegistration")} - The current registration token will expire in less then {retentionInDaysMinimum} day. If you have existing Scale Sets in this host pool you may have to refresh the WVD token on the Scale Set (right-click). Resolving a new token...");
+                        Log.Info($"{Tools.GetCurrentMethod()} - The current registration token will expire in less then {retentionInDaysMinimum} day. If you have existing Scale Sets in this host pool you may have to refresh the WVD token on the Scale Set (right-click). Resolving a new token...");
                         // Recursing with forceRefresh set deletes the current registration first,
                         // so the export in the nested call comes back empty and a new token with
                         // the full retention is created; the nested call does not recurse again,
@@ -475,7 +475,7 @@ namespace WVDStarter.Models
             }
             catch (Exception e)
             {
-                Log.Error(Tools.GetCurrentMethod("GetRdsSessionHostRegistration") + " - An error occurred while gathering an WVD token from backend: " + e.Message);
+                Log.Error(Tools.GetCurrentMethod() + " - An error occurred while gathering an WVD token from backend: " + e.Message);
             }
 
             // The result is whatever JSON was exported or created last; when creation failed or an
@@ -629,7 +629,7 @@ namespace WVDStarter.Models
             }
 
             // A null session is logged and returns null instead of throwing.
-            Log.Warning(Tools.GetCurrentMethod("GetRdsSessionHost") + " - Got an invalid userSession with value null");
+            Log.Warning(Tools.GetCurrentMethod() + " - Got an invalid userSession with value null");
             return null;
         }
     }

@@ -92,7 +92,7 @@ namespace WVDStarter.Models
                 return appGroup?.Clone();
             }
 
-            Log.Warning(Tools.GetCurrentMethod("GetRdsAppGroup") + " - Got an invalid remoteDesktop with value null");
+            Log.Warning(Tools.GetCurrentMethod() + " - Got an invalid remoteDesktop with value null");
             return null;
         }
 
@@ -105,7 +105,7 @@ namespace WVDStarter.Models
                 return appGroup?.Clone();
             }
 
-            Log.Warning(Tools.GetCurrentMethod("GetRdsAppGroup") + " - Got an invalid remoteApp with value null");
+            Log.Warning(Tools.GetCurrentMethod() + " - Got an invalid remoteApp with value null");
             return null;
         }
 
@@ -154,7 +154,7 @@ namespace WVDStarter.Models
                 return hostPool?.Clone();
             }
 
-            Log.Warning(Tools.GetCurrentMethod("GetRdsHostPool") + " - Got an invalid appGroup with value null");
+            Log.Warning(Tools.GetCurrentMethod() + " - Got an invalid appGroup with value null");
             return null;
         }
 
@@ -167,7 +167,7 @@ namespace WVDStarter.Models
                 return hostPool?.Clone();
             }
 
-            Log.Warning(Tools.GetCurrentMethod("GetRdsHostPool") + " - Got an invalid sessionHost with value null");
+            Log.Warning(Tools.GetCurrentMethod() + " - Got an invalid sessionHost with value null");
             return null;
         }
 
@@ -378,7 +378,7 @@ namespace WVDStarter.Models
 
                 if (powerState == PowerState.Running)
                 {
-                    Log.Info(Tools.GetCurrentMethod("ChangeAzVmPowerStateAsync") + " - " + vm.Name + ": Starting vm");
+                    Log.Info(Tools.GetCurrentMethod() + " - " + vm.Name + ": Starting vm");
                     await vm.StartAsync();
                     // Vendor usage is reported on both start and deallocate when ReportToVendor is
                     // 1. The post is not awaited, so a failed report does not affect the result.
@@ -391,7 +391,7 @@ namespace WVDStarter.Models
                 }
                 else
                 {
-                    Log.Info(Tools.GetCurrentMethod("ChangeAzVmPowerStateAsync") + " - " + vm.Name + ": Deallocating vm");
+                    Log.Info(Tools.GetCurrentMethod() + " - " + vm.Name + ": Deallocating vm");
                     await vm.DeallocateAsync();
                     if (MvcApplication.License.ReportToVendor == 1 && !string.IsNullOrEmpty(vm.Name))
                     {
@@ -405,11 +405,11 @@ namespace WVDStarter.Models
             }
             catch (Exception e)
             {
-                Log.Error(Tools.GetCurrentMethod("ChangeAzVmPowerStateAsync") + " - " + vm.Name + ": Changing Azure vm powerstate was not successful " + e.Message);
+                Log.Error(Tools.GetCurrentMethod() + " - " + vm.Name + ": Changing Azure vm powerstate was not successful " + e.Message);
                 return false;
             }
 
-            Log.Info(Tools.GetCurrentMethod("ChangeAzVmPowerStateAsync") + " - " + vm.Name + ": Change power state - done");
+            Log.Info(Tools.GetCurrentMethod() + " - " + vm.Name + ": Change power state - done");
             return true;
         }
 
@@ -428,11 +428,11 @@ namespace WVDStarter.Models
             }
             catch (Exception e)
             {
-                Log.Error(Tools.GetCurrentMethod("RestartAzVmAsync") + " - " + vm.Name + ": Restarting Azure vm was not successful " + e.Message);
+                Log.Error(Tools.GetCurrentMethod() + " - " + vm.Name + ": Restarting Azure vm was not successful " + e.Message);
                 return false;
             }
 
-            Log.Info(Tools.GetCurrentMethod("RestartAzVmAsync") + " - " + vm.Name + ": Change power state - done");
+            Log.Info(Tools.GetCurrentMethod() + " - " + vm.Name + ": Change power state - done");
             return true;
         }
 
@@ -516,7 +516,7 @@ namespace WVDStarter.Models
                     }
                     catch (Exception e)
                     {
-                        if (logError) Log.Error(Tools.GetCurrentMethod("ExecHttpGet") + " - Can't access api: " + e.Message + "\n" + e.StackTrace);
+                        if (logError) Log.Error(Tools.GetCurrentMethod() + " - Can't access api: " + e.Message + "\n" + e.StackTrace);
                         retryCount++;
                         // Up to three attempts are made, 300 ms apart. The wait blocks the calling
                         // thread.
@@ -602,7 +602,7 @@ namespace WVDStarter.Models
                     catch (Exception e)
                     {
                         if (logError)
-                            if (logError) Log.Error(Tools.GetCurrentMethod("ExecHttpGetAsync") + " - Can't access api: " + e.Message + "\n" + e.StackTrace);
+                            if (logError) Log.Error(Tools.GetCurrentMethod() + " - Can't access api: " + e.Message + "\n" + e.StackTrace);
                         retryCount++;
                         // Thread.Sleep blocks the thread even inside this async method.
                         Thread.Sleep(300);

@@ -22,7 +22,7 @@ namespace WVDStarter.Models
     {
         public static async Task RefreshData(string upn = null, bool checkShutdown = false)
         {
-            Log.Info(Tools.GetCurrentMethod("RefreshData") + " - RefreshData starts       " + upn);
+            Log.Info(Tools.GetCurrentMethod() + " - RefreshData starts       " + upn);
             // True while this call holds _refreshLock, so the catch below releases only a lock it
             // took.
             bool reloading = false;
@@ -49,11 +49,11 @@ namespace WVDStarter.Models
                     //Update wvd stuff
                     WvdStarter.LastUpdateUtc = DateTime.UtcNow;
                     _isInRefreshMode = true;
-                    Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Refreshing WvdStarter schema       " + upn);
+                    Log.Info(Tools.GetCurrentMethod() + " - Refreshing WvdStarter schema       " + upn);
                     await GetAzureResources();
                     if (FeatureMode == FeatureModes.WvdOnly || FeatureMode == FeatureModes.Wvd_Wvd2 || FeatureMode == FeatureModes.Wvd_Wvd2_Rds || FeatureMode == FeatureModes.Wvd_Rds)
                     {
-                        Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Working with WVD Fall Update       " + upn);
+                        Log.Info(Tools.GetCurrentMethod() + " - Working with WVD Fall Update       " + upn);
                         var wvdTenants = GetRdsTenants();
                         if (wvdTenants != null)
                         {
@@ -69,13 +69,13 @@ namespace WVDStarter.Models
                                     // tracked. Pooled host pools are skipped entirely.
                                     if (wvdHostPool.LoadBalancerType.GetValueOrDefault() == SessionHostLoadBalancingAlgorithm.Persistent)
                                     {
-                                        Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Working on wvd host pool " + wvdHostPool.HostPoolName + "       " + upn);
+                                        Log.Info(Tools.GetCurrentMethod() + " - Working on wvd host pool " + wvdHostPool.HostPoolName + "       " + upn);
                                         wvdTenant.HostPools.Add(wvdHostPool);
 
                                         //Update session hosts
                                         List<SessionHost> temp2 = await GetRdsSessionHostsAsync(wvdTenant.tenantName, wvdHostPool.HostPoolName);
                                         if (temp2 == null)
-                                            Log.Warning(Tools.GetCurrentMethod("RefreshData") + " - Couldn't read session hosts from " + wvdTenant.tenantName + " " + wvdHostPool.HostPoolName);
+                                            Log.Warning(Tools.GetCurrentMethod() + " - Couldn't read session hosts from " + wvdTenant.tenantName + " " + wvdHostPool.HostPoolName);
                                         // If the session host read fails, the pool is still
                                         // recorded, but no hosts are merged from it. Cached
                                         // entries are kept as they are.
@@ -122,7 +122,7 @@ namespace WVDStarter.Models
                                                         && !string.Equals(WvdStarter.SessionHosts[myIndex].LastPowerState, PowerState.Running.Value, StringComparison.CurrentCultureIgnoreCase))
                                                     {
                                                         mLastSessionSeen = DateTime.UtcNow;
-                                                        Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Correct last session seen for the new available host " + wvdSessionHost.SessionHostName);
+                                                        Log.Info(Tools.GetCurrentMethod() + " - Correct last session seen for the new available host " + wvdSessionHost.SessionHostName);
                                                     }
                                                     // The fresh object got a power state this pass only
                                                     // when the cached one had expired and the host
@@ -142,7 +142,7 @@ namespace WVDStarter.Models
                                                     // the cache.
                                                     if (wvdSessionHost.Sessions > 0 && string.Equals(wvdSessionHost?.LastPowerState, PowerState.Deallocated.Value, StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Correct last powerstate for " + wvdSessionHost.SessionHostName + " from de-allocated to unknown (user session but power state is deallocated).");
+                                                        Log.Info(Tools.GetCurrentMethod() + " - Correct last powerstate for " + wvdSessionHost.SessionHostName + " from de-allocated to unknown (user session but power state is deallocated).");
                                                         wvdSessionHost.LastPowerState = PowerState.Unknown.Value;
                                                     }
                                                     // The cached entry is replaced by the fresh object,
@@ -161,7 +161,7 @@ namespace WVDStarter.Models
                     }
                     if (FeatureMode == FeatureModes.Wvd2Only || FeatureMode == FeatureModes.Wvd_Wvd2 || FeatureMode == FeatureModes.Wvd_Wvd2_Rds || FeatureMode == FeatureModes.Wvd2_Rds)
                     {
-                        Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Working with WVD Spring Update");
+                        Log.Info(Tools.GetCurrentMethod() + " - Working with WVD Spring Update");
                         var wvd2Subscriptions = GetRestSubscriptions();
                         await GetWvd2Resources();
                         //Loop through Wvd2 host pools
@@ -169,7 +169,7 @@ namespace WVDStarter.Models
                         {
                             if (wvdHostPool.Properties.LoadBalancerType.GetValueOrDefault() == V2.SessionHostLoadBalancingAlgorithm.Persistent)
                             {
-                                Log.Info($"{Tools.GetCurrentMethod("RefreshData")} - Working on wvd v2 host pool {wvdHostPool.Name} ({wvdHostPool.HostPoolId})");
+                                Log.Info($"{Tools.GetCurrentMethod()} - Working on wvd v2 host pool {wvdHostPool.Name} ({wvdHostPool.HostPoolId})");
 
                                 List<V2.SessionHost> wvdSessionHosts = Wvd2.SessionHosts.Where(n => n.HostPoolId == wvdHostPool.HostPoolId).ToList();
                                 List<SessionHost> wvdSessionHosts_parsed = new List<SessionHost>();
@@ -321,11 +321,11 @@ namespace WVDStarter.Models
                                                 && !string.Equals(WvdStarter.SessionHosts[myIndex].LastPowerState, PowerState.Running.Value, StringComparison.CurrentCultureIgnoreCase))
                                             {
                                                 mLastSessionSeen = DateTime.UtcNow;
-                                                Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Correct last session seen for the new available host " + wvdSessionHost.SessionHostName);
+                                                Log.Info(Tools.GetCurrentMethod() + " - Correct last session seen for the new available host " + wvdSessionHost.SessionHostName);
                                             }
                                             if (wvdSessionHost.Sessions > 0 && string.Equals(wvdSessionHost?.LastPowerState, PowerState.Deallocated.Value, StringComparison.CurrentCultureIgnoreCase))
                                             {
-                                                Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Correct last powerstate for " + wvdSessionHost.SessionHostName + " from de-allocated to unknown (user session but power state is deallocated).");
+                                                Log.Info(Tools.GetCurrentMethod() + " - Correct last powerstate for " + wvdSessionHost.SessionHostName + " from de-allocated to unknown (user session but power state is deallocated).");
                                                 wvdSessionHost.LastPowerState = PowerState.Unknown.Value;
                                             }
                                             WvdStarter.SessionHosts[myIndex] = wvdSessionHost;
@@ -336,14 +336,14 @@ namespace WVDStarter.Models
                                 if (_debugMode)
                                     foreach (SessionHost wvdSessionHost in WvdStarter.SessionHosts)
                                     {
-                                        Log.Info(Tools.GetCurrentMethod("RefreshData") + " - RG: " + wvdSessionHost.HostPoolName + ", VM: " + wvdSessionHost.SessionHostName + ", User: " + wvdSessionHost.AssignedUser);
+                                        Log.Info(Tools.GetCurrentMethod() + " - RG: " + wvdSessionHost.HostPoolName + ", VM: " + wvdSessionHost.SessionHostName + ", User: " + wvdSessionHost.AssignedUser);
                                     }
                             }
                         }
                     }
                     if (FeatureMode == FeatureModes.Wvd_Rds || FeatureMode == FeatureModes.Wvd_Wvd2_Rds || FeatureMode == FeatureModes.Wvd2_Rds || FeatureMode == FeatureModes.Rds_Only)
                     {
-                        Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Working with RDS VMs");
+                        Log.Info(Tools.GetCurrentMethod() + " - Working with RDS VMs");
                         //Working with RDS Users
                         //Loop through sessions
                         List<SessionHost> rdsSessionHosts = new List<SessionHost>();
@@ -414,7 +414,7 @@ namespace WVDStarter.Models
                                     rdsSessionHost.LastPowerState = WvdStarter.SessionHosts[myIndex].LastPowerState;
                                     if (rdsSessionHost.Sessions > 0 && string.Equals(rdsSessionHost?.LastPowerState, PowerState.Deallocated.Value, StringComparison.CurrentCultureIgnoreCase))
                                     {
-                                        Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Correct last powerstate for " + rdsSessionHost.SessionHostName + " from de-allocated to unknown (user session but power state is deallocated).");
+                                        Log.Info(Tools.GetCurrentMethod() + " - Correct last powerstate for " + rdsSessionHost.SessionHostName + " from de-allocated to unknown (user session but power state is deallocated).");
                                         rdsSessionHost.LastPowerState = PowerState.Unknown.Value;
                                     }
                                     rdsSessionHost.LastPowerStateUpdateUtc = WvdStarter.SessionHosts[myIndex].LastPowerStateUpdateUtc;
@@ -432,7 +432,7 @@ namespace WVDStarter.Models
                     _refreshLock.Release();
                     if (_debugMode)
                     {
-                        Log.Info(Tools.GetCurrentMethod("RefreshData") + " - Checking for orphan session hosts");
+                        Log.Info(Tools.GetCurrentMethod() + " - Checking for orphan session hosts");
                         if (WvdStarter.SessionHosts != null)
                         {
                             foreach (SessionHost wvdSessionHost in WvdStarter.SessionHosts)
@@ -446,7 +446,7 @@ namespace WVDStarter.Models
                                 {
                                     vm = AzRes.Vms.FirstOrDefault(n => string.Equals(n.Name, vmName, StringComparison.CurrentCultureIgnoreCase));
                                     if (vm == null)
-                                        Log.Warning(Tools.GetCurrentMethod("RefreshData") + " - A VM for session host " + vmName + " / " + wvdSessionHost.SessionHostName + " could not be found");
+                                        Log.Warning(Tools.GetCurrentMethod() + " - A VM for session host " + vmName + " / " + wvdSessionHost.SessionHostName + " could not be found");
                                 }
                             }
                         }
@@ -455,7 +455,7 @@ namespace WVDStarter.Models
             }
             catch (Exception ex)
             {
-                Log.Error(Tools.GetCurrentMethod("RefreshData") + " - An error occured    : " + ex.Message + "\n" + ex.StackTrace);
+                Log.Error(Tools.GetCurrentMethod() + " - An error occured    : " + ex.Message + "\n" + ex.StackTrace);
                 // On failure, the cache timestamp is reset so the next call reloads. The power
                 // pass below still runs on whatever the list holds.
                 WvdStarter.LastUpdateUtc = DateTime.MinValue; // Set LastUpdateUtc properties to min value to force a reload next time
@@ -525,10 +525,10 @@ namespace WVDStarter.Models
                             if (WvdStarter.SessionHosts[i].LastPowerState != PowerState.Running.Value && pwrState == PowerState.Running)
                                 WvdStarter.SessionHosts[i].LastSessionSeen = DateTime.UtcNow;
                             if (pwrState == null)
-                                Log.Warning(Tools.GetCurrentMethod("RefreshData") + " - Updating powerstate for sessionhost " + WvdStarter.SessionHosts[i].SessionHostName + " failed. The powerstate value is null. Source: " + mySource);
+                                Log.Warning(Tools.GetCurrentMethod() + " - Updating powerstate for sessionhost " + WvdStarter.SessionHosts[i].SessionHostName + " failed. The powerstate value is null. Source: " + mySource);
                             else
                             {
-                                Log.Info($"{Tools.GetCurrentMethod("RefreshData")} - Updating powerstate for sessionhost {WvdStarter.SessionHosts[i].SessionHostName}: {pwrState.Value}, Source: {mySource}          - last session seen: {WvdStarter.SessionHosts[i]?.LastSessionSeen}   {upn ?? ""}");
+                                Log.Info($"{Tools.GetCurrentMethod()} - Updating powerstate for sessionhost {WvdStarter.SessionHosts[i].SessionHostName}: {pwrState.Value}, Source: {mySource}          - last session seen: {WvdStarter.SessionHosts[i]?.LastSessionSeen}   {upn ?? ""}");
                                 // Only a non-null power state is stored. A null leaves the old
                                 // cached state and timestamp in place.
                                 WvdStarter.SessionHosts[i].LastPowerState = pwrState.ToString();
@@ -545,10 +545,10 @@ namespace WVDStarter.Models
                                         // The exemption applies only when the tag value is exactly
                                         // "1".
                                         if (vm.Tags.ContainsKey("WVD.IgnoreShutdown") && vm.Tags["WVD.IgnoreShutdown"] == "1")
-                                            Log.Info($"{Tools.GetCurrentMethod("RefreshData")} - Ignoring probably unused session host {WvdStarter.SessionHosts[i].SessionHostName}. The last session was seen at {WvdStarter.SessionHosts[i].LastSessionSeen} UTC. but VM tag WVD.IgnoreShutdown is 1");
+                                            Log.Info($"{Tools.GetCurrentMethod()} - Ignoring probably unused session host {WvdStarter.SessionHosts[i].SessionHostName}. The last session was seen at {WvdStarter.SessionHosts[i].LastSessionSeen} UTC. but VM tag WVD.IgnoreShutdown is 1");
                                         else
                                         {
-                                            Log.Info($"{Tools.GetCurrentMethod("RefreshData")} - Shutting down probably unused session host {WvdStarter.SessionHosts[i].SessionHostName}. The last session was seen at {WvdStarter.SessionHosts[i].LastSessionSeen} UTC.");
+                                            Log.Info($"{Tools.GetCurrentMethod()} - Shutting down probably unused session host {WvdStarter.SessionHosts[i].SessionHostName}. The last session was seen at {WvdStarter.SessionHosts[i].LastSessionSeen} UTC.");
                                             // The call is not awaited, so the result and any error
                                             // are not seen here. The entry is marked Deallocating
                                             // right away, which keeps the next passes from sending
@@ -561,13 +561,13 @@ namespace WVDStarter.Models
                                 }
                             }
                         }
-                        else Log.Warning(Tools.GetCurrentMethod("RefreshData") + " - Couldn't find a VM for session host " + WvdStarter.SessionHosts[i].SessionHostName + " / VM " + vmName);
+                        else Log.Warning(Tools.GetCurrentMethod() + " - Couldn't find a VM for session host " + WvdStarter.SessionHosts[i].SessionHostName + " / VM " + vmName);
                     }
                 }
             }
             catch (Exception ex)
             {
-                Log.Error(Tools.GetCurrentMethod("RefreshData") + " - An error occured while refreshing data and working with session hosts: " + ex.Message + "\n" + ex.StackTrace);
+                Log.Error(Tools.GetCurrentMethod() + " - An error occured while refreshing data and working with session hosts: " + ex.Message + "\n" + ex.StackTrace);
             }
         }
     }
