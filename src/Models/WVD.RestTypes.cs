@@ -333,7 +333,7 @@ namespace WVDStarter.Models
                 public Guid HostPoolId { get => (WVD.GetMd5HashAsGuid(GetPartOfId(Id, 2) + "/" + GetPartOfId(Id, 4) + "/" + GetPartOfId(Id, 8))); }
 
                 [JsonIgnore]
-                public Guid SessionHostId { get => (WVD.GetMd5HashAsGuid(GetPartOfId(Id, 2) + "/" + GetPartOfId(Id, 4) + "/" + GetPartOfId(Id, 8) + "/" + GetPartOfId(Id, MaxParTasks))); }
+                public Guid SessionHostId { get => (WVD.GetMd5HashAsGuid(GetPartOfId(Id, 2) + "/" + GetPartOfId(Id, 4) + "/" + GetPartOfId(Id, 8) + "/" + GetPartOfId(Id, 10))); }
 
                 [JsonIgnore]
                 public string ShortName { get => Fqdn.Split('.')[0]; }
@@ -397,7 +397,7 @@ namespace WVDStarter.Models
 
 
                 [JsonIgnore]
-                public Guid SessionHostId { get => (WVD.GetMd5HashAsGuid(GetPartOfId(Id, 2) + "/" + GetPartOfId(Id, 4) + "/" + GetPartOfId(Id, 8) + "/" + GetPartOfId(Id, MaxParTasks))); }
+                public Guid SessionHostId { get => (WVD.GetMd5HashAsGuid(GetPartOfId(Id, 2) + "/" + GetPartOfId(Id, 4) + "/" + GetPartOfId(Id, 8) + "/" + GetPartOfId(Id, 10))); }
 
                 [JsonIgnore]
                 public Guid HostPoolId { get => (WVD.GetMd5HashAsGuid(GetPartOfId(Id, 2) + "/" + GetPartOfId(Id, 4) + "/" + GetPartOfId(Id, 8))); }
@@ -406,7 +406,7 @@ namespace WVDStarter.Models
                 public string HostPoolName { get => (GetPartOfId(Id, 8)); }
 
                 [JsonIgnore]
-                public string SessionHostName { get => (GetPartOfId(Id, MaxParTasks)); }
+                public string SessionHostName { get => (GetPartOfId(Id, 10)); }
 
                 [JsonIgnore]
                 public string SessionId { get => (GetPartOfId(Id, 12)); }
