@@ -54,18 +54,16 @@ namespace WVDStarter.Controllers
         {
             if ((ConfigurationManager.AppSettings["config:Debug"] ?? "") == "1")
             {
-                var scripts = new List<Tuple<string, string>>();
+                var headers = new List<Tuple<string, string>>();
 
                 foreach (var item in Request.Headers.AllKeys)
                 {
                     // Only the first value of each header is kept; repeated headers lose their
                     // later values.
-                    scripts.Add(new Tuple<string, string>(item, Request.Headers.GetValues(item).FirstOrDefault()));
+                    headers.Add(new Tuple<string, string>(item, Request.Headers.GetValues(item).FirstOrDefault()));
                 }
 
-                var headerKeyCollection = Request.Headers.Keys;
-
-                return Content(JsonConvert.SerializeObject(scripts, Newtonsoft.Json.Formatting.Indented), "application/json");
+                return Content(JsonConvert.SerializeObject(headers, Newtonsoft.Json.Formatting.Indented), "application/json");
             }
             else
             {

@@ -492,10 +492,10 @@ namespace WVDStarter.Models
             var resource = await GetListFromRestAsync<RestAzureResource>(new HttpRequestMessage(HttpMethod.Get, $"https://management.azure.com/subscriptions/{subscription}/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/workspaces'&api-version=2019-10-01"), log);
             foreach (var item in OrEmptyIfNull(resource))
             {
-                var sessionHost = await WorkRestResourceFromRestAsync<V2.Workspace>(new HttpRequestMessage(HttpMethod.Get, RessourceMgmtUri + item.id + $"?api-version=2024-04-03"), null, log);
+                var workspace = await WorkRestResourceFromRestAsync<V2.Workspace>(new HttpRequestMessage(HttpMethod.Get, RessourceMgmtUri + item.id + $"?api-version=2024-04-03"), null, log);
                 if (log)
-                    Log.Info("Working on workspace " + sessionHost.Name);
-                workspaces.Add(sessionHost);
+                    Log.Info("Working on workspace " + workspace.Name);
+                workspaces.Add(workspace);
             }
 
             return workspaces;

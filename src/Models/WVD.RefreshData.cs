@@ -62,8 +62,8 @@ namespace WVDStarter.Models
                             {
                                 Log.Info("Working on wvd tenant " + wvdTenant.tenantName + "       " + upn);
                                 //Update host pool
-                                var temp = GetRdsHostPools(wvdTenant.tenantName);
-                                foreach (HostPool wvdHostPool in temp)
+                                var wvdHostPools = GetRdsHostPools(wvdTenant.tenantName);
+                                foreach (HostPool wvdHostPool in wvdHostPools)
                                 {
                                     // Only persistent (personal, one user per host) pools are
                                     // tracked. Pooled host pools are skipped entirely.
@@ -73,13 +73,13 @@ namespace WVDStarter.Models
                                         wvdTenant.HostPools.Add(wvdHostPool);
 
                                         //Update session hosts
-                                        List<SessionHost> temp2 = await GetRdsSessionHostsAsync(wvdTenant.tenantName, wvdHostPool.HostPoolName);
-                                        if (temp2 == null)
+                                        List<SessionHost> wvdSessionHosts = await GetRdsSessionHostsAsync(wvdTenant.tenantName, wvdHostPool.HostPoolName);
+                                        if (wvdSessionHosts == null)
                                             Log.Warning(Tools.GetCurrentMethod() + " - Couldn't read session hosts from " + wvdTenant.tenantName + " " + wvdHostPool.HostPoolName);
                                         // If the session host read fails, the pool is still
                                         // recorded, but no hosts are merged from it. Cached
                                         // entries are kept as they are.
-                                        foreach (SessionHost wvdSessionHost in temp2 ?? new List<SessionHost>())
+                                        foreach (SessionHost wvdSessionHost in wvdSessionHosts ?? new List<SessionHost>())
                                         {
                                             if (string.IsNullOrEmpty(wvdHostPool.FriendlyName))
                                                 wvdSessionHost.FriendlyHostPoolName = wvdHostPool.HostPoolName;
@@ -477,7 +477,7 @@ namespace WVDStarter.Models
                     // A missing setting parses as 0. The flag can still be set, but the shutdown
                     // below also requires a value greater than 0. A non-numeric value leaves the
                     // flag false.
-                    if (int.TryParse(ConfigurationManager.AppSettings["config:autoDeallocateMinutes"] ?? "0", out int autoShutdownflag))
+                    if (int.TryParse(ConfigurationManager.AppSettings["config:autoDeallocateMinutes"] ?? "0", out int autoDeallocateMinutes))
                     {
                         if (!string.Equals(WvdStarter.SessionHosts[i]?.LastPowerState, PowerState.Deallocated.Value, StringComparison.CurrentCultureIgnoreCase)
                         && WvdStarter.SessionHosts[i].Sessions == 0
@@ -535,12 +535,12 @@ namespace WVDStarter.Models
                                 WvdStarter.SessionHosts[i].LastPowerStateUpdateUtc = DateTime.UtcNow;
                                 // Both Running and Stopped VMs qualify. A Stopped VM is still
                                 // allocated, so deallocating it as well releases it.
-                                if (myAutoDeallocateHostPoolFlag && (pwrState == PowerState.Running || pwrState == PowerState.Stopped) && (checkShutdown && autoShutdownflag > 0))
+                                if (myAutoDeallocateHostPoolFlag && (pwrState == PowerState.Running || pwrState == PowerState.Stopped) && (checkShutdown && autoDeallocateMinutes > 0))
                                 {
                                     // For example, with autoDeallocateMinutes = 60 and a last
                                     // session seen at 09:00 UTC, the host becomes a shutdown
                                     // candidate after 10:00 UTC.
-                                    if (WvdStarter.SessionHosts[i].LastSessionSeen.AddMinutes(autoShutdownflag) < DateTime.UtcNow)
+                                    if (WvdStarter.SessionHosts[i].LastSessionSeen.AddMinutes(autoDeallocateMinutes) < DateTime.UtcNow)
                                     {
                                         // The exemption applies only when the tag value is exactly
                                         // "1".

@@ -408,16 +408,16 @@ namespace WVDStarter.Models
                 return (RemoteDesktop)this.MemberwiseClone();
             }
 
-            public void Clone(ref RemoteDesktop remoteApp)
+            public void Clone(ref RemoteDesktop remoteDesktop)
             {
-                remoteApp.TenantGroupName = TenantGroupName;
-                remoteApp.TenantName = TenantName;
-                remoteApp.HostPoolName = HostPoolName;
-                remoteApp.AppGroupName = AppGroupName;
-                remoteApp.FriendlyName = FriendlyName;
-                remoteApp.Description = Description;
-                remoteApp.RemoteDesktopName = RemoteDesktopName;
-                remoteApp.ShowInWebFeed = ShowInWebFeed;
+                remoteDesktop.TenantGroupName = TenantGroupName;
+                remoteDesktop.TenantName = TenantName;
+                remoteDesktop.HostPoolName = HostPoolName;
+                remoteDesktop.AppGroupName = AppGroupName;
+                remoteDesktop.FriendlyName = FriendlyName;
+                remoteDesktop.Description = Description;
+                remoteDesktop.RemoteDesktopName = RemoteDesktopName;
+                remoteDesktop.ShowInWebFeed = ShowInWebFeed;
             }
         }
 
