@@ -65,25 +65,24 @@ namespace WVDStarter.Models
 
         public static void UpdateRdsTenants(RemoteDesktop remoteDesktop)
         {
-            var remoteDesktop1 = remoteDesktop;
             // Each UpdateRdsTenants overload replaces a cached item only when the whole path to it
             // is found by tenant, host pool and, where used, app group name. An item that is not
             // found is silently dropped and never added.
-            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == remoteDesktop1.TenantName);
+            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == remoteDesktop.TenantName);
             if (tenantIndex >= 0)
             {
-                var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.HostPoolName == remoteDesktop1.HostPoolName);
+                var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.HostPoolName == remoteDesktop.HostPoolName);
                 if (hostpoolIndex >= 0)
                 {
-                    var appGroupIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups.FindIndex(c => c.AppGroupName == remoteDesktop1.AppGroupName);
+                    var appGroupIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups.FindIndex(c => c.AppGroupName == remoteDesktop.AppGroupName);
                     if (appGroupIndex >= 0)
                     {
-                        var remoteDesktop2 = RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups[appGroupIndex].RemoteDesktop;
+                        var cachedRemoteDesktop = RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups[appGroupIndex].RemoteDesktop;
                         // An app group holds a single remote desktop, so it is replaced only when
                         // the names match, not by Uuid as the other overloads do.
-                        if (remoteDesktop2.RemoteDesktopName == remoteDesktop1.RemoteDesktopName)
+                        if (cachedRemoteDesktop.RemoteDesktopName == remoteDesktop.RemoteDesktopName)
                         {
-                            RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups[appGroupIndex].RemoteDesktop = remoteDesktop1;
+                            RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups[appGroupIndex].RemoteDesktop = remoteDesktop;
                         }
                     }
                 }
@@ -92,20 +91,19 @@ namespace WVDStarter.Models
 
         public static void UpdateRdsTenants(RemoteApp remoteApp)
         {
-            var remoteApp1 = remoteApp;
-            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == remoteApp1.TenantName);
+            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == remoteApp.TenantName);
             if (tenantIndex >= 0)
             {
-                var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.HostPoolName == remoteApp1.HostPoolName);
+                var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.HostPoolName == remoteApp.HostPoolName);
                 if (hostpoolIndex >= 0)
                 {
-                    var appGroupIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups.FindIndex(c => c.AppGroupName == remoteApp1.AppGroupName);
+                    var appGroupIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups.FindIndex(c => c.AppGroupName == remoteApp.AppGroupName);
                     if (appGroupIndex >= 0)
                     {
-                        var remoteAppIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups[appGroupIndex].RemoteApps.FindIndex(d => d.Uuid == remoteApp1.Uuid);
+                        var remoteAppIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups[appGroupIndex].RemoteApps.FindIndex(d => d.Uuid == remoteApp.Uuid);
                         if (remoteAppIndex >= 0)
                         {
-                            RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups[appGroupIndex].RemoteApps[remoteAppIndex] = remoteApp1;
+                            RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups[appGroupIndex].RemoteApps[remoteAppIndex] = remoteApp;
                         }
                     }
                 }
@@ -114,17 +112,16 @@ namespace WVDStarter.Models
 
         public static void UpdateRdsTenants(AppGroup appGroup)
         {
-            var appGroup1 = appGroup;
-            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == appGroup1.TenantName);
+            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == appGroup.TenantName);
             if (tenantIndex >= 0)
             {
-                var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.HostPoolName == appGroup1.HostPoolName);
+                var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.HostPoolName == appGroup.HostPoolName);
                 if (hostpoolIndex >= 0)
                 {
-                    var appGroupIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups.FindIndex(c => c.Uuid == appGroup1.Uuid);
+                    var appGroupIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups.FindIndex(c => c.Uuid == appGroup.Uuid);
                     if (appGroupIndex >= 0)
                     {
-                        RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups[appGroupIndex] = appGroup1;
+                        RdsTenants[tenantIndex].HostPools[hostpoolIndex].AppGroups[appGroupIndex] = appGroup;
                     }
                 }
             }
@@ -132,17 +129,16 @@ namespace WVDStarter.Models
 
         public static void UpdateRdsTenants(SessionHost sessionHost)
         {
-            var sessionHost1 = sessionHost;
-            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == sessionHost1.TenantName);
+            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == sessionHost.TenantName);
             if (tenantIndex >= 0)
             {
-                var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.HostPoolName == sessionHost1.HostPoolName);
+                var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.HostPoolName == sessionHost.HostPoolName);
                 if (hostpoolIndex >= 0)
                 {
-                    var sessionHostIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].SessionHosts.FindIndex(c => c.Uuid == sessionHost1.Uuid);
+                    var sessionHostIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].SessionHosts.FindIndex(c => c.Uuid == sessionHost.Uuid);
                     if (sessionHostIndex >= 0)
                     {
-                        RdsTenants[tenantIndex].HostPools[hostpoolIndex].SessionHosts[sessionHostIndex] = sessionHost1;
+                        RdsTenants[tenantIndex].HostPools[hostpoolIndex].SessionHosts[sessionHostIndex] = sessionHost;
                     }
                 }
             }
@@ -150,17 +146,16 @@ namespace WVDStarter.Models
 
         public static void UpdateRdsTenants(UserSession userSession)
         {
-            var userSession1 = userSession;
-            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == userSession1.TenantName);
+            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == userSession.TenantName);
             if (tenantIndex >= 0)
             {
-                var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.HostPoolName == userSession1.HostPoolName);
+                var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.HostPoolName == userSession.HostPoolName);
                 if (hostpoolIndex >= 0)
                 {
-                    var userSessionIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].UserSessions.FindIndex(c => c.Uuid == userSession1.Uuid);
+                    var userSessionIndex = RdsTenants[tenantIndex].HostPools[hostpoolIndex].UserSessions.FindIndex(c => c.Uuid == userSession.Uuid);
                     if (userSessionIndex >= 0)
                     {
-                        RdsTenants[tenantIndex].HostPools[hostpoolIndex].UserSessions[userSessionIndex] = userSession1;
+                        RdsTenants[tenantIndex].HostPools[hostpoolIndex].UserSessions[userSessionIndex] = userSession;
                     }
                 }
             }
@@ -168,8 +163,7 @@ namespace WVDStarter.Models
 
         public static void UpdateRdsTenants(HostPool hostPool)
         {
-            var hostPool1 = hostPool;
-            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == hostPool1.TenantName);
+            var tenantIndex = RdsTenants.FindIndex(a => a.tenantName == hostPool.TenantName);
             if (tenantIndex >= 0)
             {
                 var hostpoolIndex = RdsTenants[tenantIndex].HostPools.FindIndex(b => b.Uuid == hostPool.Uuid);
@@ -323,9 +317,7 @@ namespace WVDStarter.Models
             var desktops = new List<V2.Desktop>();
 
             Log.Info(Tools.GetCurrentMethod() + " - Reading host pools from ARM");
-            var hostpoolTasks = GetRestHostPoolsAsync(false);
-
-            hostPools = await hostpoolTasks;
+            hostPools = await GetRestHostPoolsAsync(false);
 
             Log.Info(Tools.GetCurrentMethod() + " - Reading session hosts from ARM");
             var sessionHostTasks = new List<Task<List<V2.SessionHost>>>();

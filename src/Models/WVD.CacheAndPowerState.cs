@@ -176,8 +176,7 @@ namespace WVDStarter.Models
             if (Guid.TryParse(uuid, out var uuidGuid))
             {
                 var hostPool = RdsTenants.SelectMany(a => a.HostPools).Where(c => c.Uuid == uuidGuid);
-                var foundHostPool = hostPool?.FirstOrDefault()?.Clone();
-                return foundHostPool;
+                return hostPool?.FirstOrDefault()?.Clone();
             }
 
             return null;
@@ -483,8 +482,7 @@ namespace WVDStarter.Models
             var url = DeploymentUrl + "/RdsManagement/V1/TenantGroups/" +
                            managedUser.TenantGroupName + "/Tenants/" + managedUser.TenantName + "/HostPools/" +
                            managedUser.HostPoolName + "/AppGroups/" + managedUser.AppGroupName + "/AssignedUsers/" + managedUser.UserPrincipalName + "?Force=True";
-            var result = ExecHttpDelete(url, managedUser);
-            return result;
+            return ExecHttpDelete(url, managedUser);
         }
 
         #region Http Operations
@@ -601,8 +599,7 @@ namespace WVDStarter.Models
                     }
                     catch (Exception e)
                     {
-                        if (logError)
-                            if (logError) Log.Error(Tools.GetCurrentMethod() + " - Can't access api: " + e.Message + "\n" + e.StackTrace);
+                        if (logError) Log.Error(Tools.GetCurrentMethod() + " - Can't access api: " + e.Message + "\n" + e.StackTrace);
                         retryCount++;
                         // Thread.Sleep blocks the thread even inside this async method.
                         Thread.Sleep(300);

@@ -151,20 +151,17 @@ namespace WVDStarter.Models
         {
             // userMessage.Id must be the full id of the user session; the message object itself is
             // sent as the JSON body.
-            var returnObject = await WorkRestResourceFromRestAsync<V2.UserMessage>(new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("POST"), RessourceMgmtUri + userMessage.Id + "/sendMessage?api-version=2024-04-03"), userMessage, log);
-            return returnObject;
+            return await WorkRestResourceFromRestAsync<V2.UserMessage>(new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("POST"), RessourceMgmtUri + userMessage.Id + "/sendMessage?api-version=2024-04-03"), userMessage, log);
         }
         public static async Task<V2.UserSession> DisconnectRestUserSessionAsync(string id, bool log = true)
         {
-            var returnObject = await WorkRestResourceFromRestAsync<V2.UserSession>(new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("POST"), RessourceMgmtUri + id + "/disconnect?api-version=2024-04-03"),null, log);
-            return returnObject;
+            return await WorkRestResourceFromRestAsync<V2.UserSession>(new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("POST"), RessourceMgmtUri + id + "/disconnect?api-version=2024-04-03"),null, log);
         }
         public static async Task<V2.UserSession> LogoffRestUserSessionAsync(string id, bool log = true)
         {
             // A sign-off is a DELETE on the session with Force=True; on failure an empty
             // V2.UserSession comes back rather than null.
-            var returnObject = await WorkRestResourceFromRestAsync<V2.UserSession>(new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("DELETE"), RessourceMgmtUri + id + "?api-version=2024-04-03&Force=True"), null, log);
-            return returnObject;
+            return await WorkRestResourceFromRestAsync<V2.UserSession>(new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("DELETE"), RessourceMgmtUri + id + "?api-version=2024-04-03&Force=True"), null, log);
         }
         public static V2.Workspace PutRestWorkspace(V2.Workspace workspace, bool log = true)
         {
@@ -174,8 +171,7 @@ namespace WVDStarter.Models
 
             // PUT creates or replaces the resource at workspace.Id, so Id must be a full resource
             // path; a null workspace passes the log step but throws here.
-            var returnObject = WorkRestResourceFromRest<V2.Workspace>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, RessourceMgmtUri + workspace.Id + "?api-version=2024-04-03"), workspace, log);
-            return returnObject;
+            return WorkRestResourceFromRest<V2.Workspace>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, RessourceMgmtUri + workspace.Id + "?api-version=2024-04-03"), workspace, log);
         }
 
         public static V2.HostPool PutRestHostPool(V2.HostPool hostPool, bool log = true)
@@ -183,8 +179,7 @@ namespace WVDStarter.Models
             if (log)
                 Log.Info("Working on host pool " + hostPool?.Name);
 
-            var returnObject = WorkRestResourceFromRest<V2.HostPool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, RessourceMgmtUri + hostPool.Id + "?api-version=2024-04-03"), hostPool, log);
-            return returnObject;
+            return WorkRestResourceFromRest<V2.HostPool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, RessourceMgmtUri + hostPool.Id + "?api-version=2024-04-03"), hostPool, log);
         }
 
         public static V2.SessionHost PutRestSessionHost(V2.SessionHost sessionHost, bool log = true)
@@ -194,18 +189,14 @@ namespace WVDStarter.Models
 
             // Session hosts are sent with PATCH, even though the method name says Put, so only the
             // fields that are sent get changed.
-            var returnObject = WorkRestResourceFromRest<V2.SessionHost>(new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("PATCH"), RessourceMgmtUri + sessionHost.Id + "?api-version=2024-04-03"), sessionHost, log);
-
-            return returnObject;
+            return WorkRestResourceFromRest<V2.SessionHost>(new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod("PATCH"), RessourceMgmtUri + sessionHost.Id + "?api-version=2024-04-03"), sessionHost, log);
         }
         public static V2.AppGroup PutRestAppGroup(V2.AppGroup appGroup, bool log = true)
         {
             if (log)
                 Log.Info("Working on app group " + appGroup?.Name);
 
-            var returnObject = WorkRestResourceFromRest<V2.AppGroup>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, RessourceMgmtUri + appGroup.Id + "?api-version=2024-04-03"), appGroup, log);
-
-            return returnObject;
+            return WorkRestResourceFromRest<V2.AppGroup>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, RessourceMgmtUri + appGroup.Id + "?api-version=2024-04-03"), appGroup, log);
         }
 
         public static V2.Desktop PutRestDesktop(V2.Desktop desktop, bool log = true) //PATCH
@@ -266,9 +257,7 @@ namespace WVDStarter.Models
 
             // The result is true for any success status, including an accepted delete that is not
             // yet finished, and false on any error.
-            var returnObject = WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + hostPool.Id + "?api-version=2024-04-03"), null, log);
-
-            return returnObject;
+            return WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + hostPool.Id + "?api-version=2024-04-03"), null, log);
         }
 
         public static bool RemoveRestWorkspace(V2.Workspace workspace, bool log = true)
@@ -276,9 +265,7 @@ namespace WVDStarter.Models
             if (log)
                 Log.Info("Removing workspace " + workspace?.Name);
 
-            var returnObject = WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + workspace.Id + "?api-version=2024-04-03"), null, log);
-
-            return returnObject;
+            return WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + workspace.Id + "?api-version=2024-04-03"), null, log);
         }
 
         public static bool RemoveRestSessionHost(V2.SessionHost sessionHost, bool log = true)
@@ -287,8 +274,7 @@ namespace WVDStarter.Models
                 Log.Info("Removing session host " + sessionHost?.Name);
 
 
-            var returnObject = WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + sessionHost.Id + "?api-version=2024-04-03"), null, log);
-            return returnObject;
+            return WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + sessionHost.Id + "?api-version=2024-04-03"), null, log);
         }
         public static async Task<bool> RemoveRestSessionHostAsync(V2.SessionHost sessionHost, bool log = true)
         {
@@ -296,8 +282,7 @@ namespace WVDStarter.Models
                 Log.Info("Removing session host " + sessionHost?.Name);
 
 
-            var returnObject = await WorkRestResourceFromRestAsync<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + sessionHost.Id + "?api-version=2024-04-03"), null, log);
-            return returnObject;
+            return await WorkRestResourceFromRestAsync<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + sessionHost.Id + "?api-version=2024-04-03"), null, log);
         }
 
         public static bool RemoveRestAppGroup(V2.AppGroup appGroup, bool log = true)
@@ -306,9 +291,7 @@ namespace WVDStarter.Models
                 Log.Info("Removing app group " + appGroup?.Name);
 
 
-            var returnObject = WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + appGroup.Id + "?api-version=2024-04-03"), null, log);
-
-            return returnObject;
+            return WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + appGroup.Id + "?api-version=2024-04-03"), null, log);
         }
 
         public static bool RemoveRestApp(V2.App app, bool log = true)
@@ -316,8 +299,7 @@ namespace WVDStarter.Models
             if (log)
                 Log.Info("Removing app " + app?.Name);
 
-            var returnObject = WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + app.Id + "?api-version=2024-04-03"), null, log);
-            return returnObject;
+            return WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + app.Id + "?api-version=2024-04-03"), null, log);
         }
 
         public static bool RemoveRestDesktop(V2.Desktop desktop, bool log = true)
@@ -325,8 +307,7 @@ namespace WVDStarter.Models
             if (log)
                 Log.Info("Removing desktop " + desktop?.Name);
 
-            var returnObject = WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + desktop.Id + "?api-version=2024-04-03"), null, log);
-            return returnObject;
+            return WorkRestResourceFromRest<bool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, RessourceMgmtUri + desktop.Id + "?api-version=2024-04-03"), null, log);
         }
 
         public static V2.HostPool GetRestHostPool(V2.HostPool hostPool, bool log = true)
@@ -334,8 +315,7 @@ namespace WVDStarter.Models
             if (log)
                 Log.Info(Tools.GetCurrentMethod() + " - Reading host pool " + hostPool?.Name);
 
-            var returnObject = WorkRestResourceFromRest<V2.HostPool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + hostPool.Id + "?api-version=2024-04-03"),null, log);
-            return returnObject;
+            return WorkRestResourceFromRest<V2.HostPool>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + hostPool.Id + "?api-version=2024-04-03"),null, log);
         }
         public static V2.Workspace GetRestWorkspace(V2.Workspace workspace, bool log = true)
         {
@@ -343,8 +323,7 @@ namespace WVDStarter.Models
                 Log.Info(Tools.GetCurrentMethod() + " - Reading workspace " + workspace?.Name);
 
 
-            var returnObject = WorkRestResourceFromRest<V2.Workspace>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + workspace.Id + "?api-version=2024-04-03"),  null, log);
-            return returnObject;
+            return WorkRestResourceFromRest<V2.Workspace>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + workspace.Id + "?api-version=2024-04-03"),  null, log);
         }
 
         public static V2.SessionHost GetRestSessionHost(V2.SessionHost sessionHost, bool log = true)
@@ -353,8 +332,7 @@ namespace WVDStarter.Models
                 Log.Info(Tools.GetCurrentMethod() + " - Reading session host " + sessionHost?.Name);
 
 
-            var returnObject = WorkRestResourceFromRest<V2.SessionHost>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + sessionHost.Id + "?api-version=2024-04-03"), null, log);
-            return returnObject;
+            return WorkRestResourceFromRest<V2.SessionHost>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + sessionHost.Id + "?api-version=2024-04-03"), null, log);
         }
 
         public static V2.AppGroup GetRestAppGroup(V2.AppGroup appGroup, bool log = true)
@@ -362,8 +340,7 @@ namespace WVDStarter.Models
             if (log)
                 Log.Info("Reading app group " + appGroup?.Name);
 
-            var returnObject = WorkRestResourceFromRest<V2.AppGroup>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + appGroup.Id + "?api-version=2024-04-03"), null, log);
-            return returnObject;
+            return WorkRestResourceFromRest<V2.AppGroup>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + appGroup.Id + "?api-version=2024-04-03"), null, log);
         }
 
         public static V2.App GetRestApp(V2.App app, bool log = true)
@@ -371,8 +348,7 @@ namespace WVDStarter.Models
             if (log)
                 Log.Info("Reading app " + app?.Name);
 
-            var returnObject = WorkRestResourceFromRest<V2.App>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + app.Id + "?api-version=2024-04-03"), null, log);
-            return returnObject;
+            return WorkRestResourceFromRest<V2.App>(new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, RessourceMgmtUri + app.Id + "?api-version=2024-04-03"), null, log);
         }
 
         #endregion  

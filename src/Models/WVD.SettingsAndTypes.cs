@@ -258,8 +258,7 @@ namespace WVDStarter.Models
             /// </summary>
             public HostPool Clone()
             {
-                var hostPool = (HostPool)this.MemberwiseClone();
-                return hostPool;
+                return (HostPool)this.MemberwiseClone();
             }
 
             /// <summary>
@@ -665,7 +664,7 @@ namespace WVDStarter.Models
                 // 1600000000 becomes 2020-09-13 12:26:40 UTC. A fractional or non-numeric value
                 // throws. A null value returns null, which a non-nullable DateTime property cannot
                 // take.
-                return reader.Value == null ? null : (object)_epoch.AddSeconds((long.Parse(reader.Value.ToString()))/1L);
+                return reader.Value == null ? null : (object)_epoch.AddSeconds(long.Parse(reader.Value.ToString()));
             }
         }
         
