@@ -15,7 +15,7 @@ namespace WVDStarter.Models
     public class Tools
     {
         /// <summary>
-        /// Use this instead of System.Reflection.MethodBase.GetCurrentMethod().Name.ToString(); while Mono (monodro.id) does not support it (Version .NET 4.0 1.1.17 (explicitly implemented in https://github.com/mono/mono/pull/5678))
+        /// Use this instead of System.Reflection.MethodBase.GetCurrentMethod().Name.ToString(); while Mono (monodroid) does not support it (Version .NET 4.0 1.1.17 (explicitly implemented in https://github.com/mono/mono/pull/5678))
         /// </summary>
         /// <param name="parentMethod"></param>
         /// <returns></returns>

@@ -486,8 +486,8 @@ namespace WVDStarter.Models
         public static List<UserSession> GetRdsUserSessions(string tenant, string hostPool)
         {
             CheckAuthentication();
-            // Sessions and assigned users use larger fixed page sizes of 10000 and 20000 instead
-            // of RdsApiPageSize.
+            // Sessions and assigned users use larger page sizes, 10000 and RdsApiPageSizeSync,
+            // instead of RdsApiPageSize.
             string fullUrl = DeploymentUrl + $"/RdsManagement/V1/TenantGroups/{TenantGroup}/Tenants/{tenant}/HostPools/{hostPool}/Sessions?PageSize=10000&LastEntry=&SortField=UserPrincipalName&IsDescending=False&InitialSkip=0";
             string returnedJson = ExecHttpGet(fullUrl);
             return JsonConvert.DeserializeObject<List<UserSession>>(returnedJson);
@@ -587,7 +587,7 @@ namespace WVDStarter.Models
         public static List<ManagedUser> GetRdsManagedUsers(string tenant, string hostPool, string appGroup)
         {
             CheckAuthentication();
-            string fullUrl = DeploymentUrl + $"/RdsManagement/V1/TenantGroups/{TenantGroup}/Tenants/{tenant}/HostPools/{hostPool}/AppGroups/{appGroup}/AssignedUsers?PageSize=20000&LastEntry=&SortField=UserPrincipalName&IsDescending=False&InitialSkip=0";
+            string fullUrl = DeploymentUrl + $"/RdsManagement/V1/TenantGroups/{TenantGroup}/Tenants/{tenant}/HostPools/{hostPool}/AppGroups/{appGroup}/AssignedUsers?PageSize={RdsApiPageSizeSync}&LastEntry=&SortField=UserPrincipalName&IsDescending=False&InitialSkip=0";
             string returnedJson = ExecHttpGet(fullUrl);
             return JsonConvert.DeserializeObject<List<ManagedUser>>(returnedJson);
         }
